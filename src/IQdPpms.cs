@@ -24,7 +24,7 @@ namespace PrisaDex
         /// <param name="approach">QD Temperature setpoint approach</param>
         /// <returns>Zero for success, non-zero for error</returns>
         int SetTemperature(double temperatureInKelvin, double rateInKelvinPerMin,
-            QDInstrumentBase.TemperatureApproach approach);
+            QdTemperatureApproach approach);
 
         /// <summary>Get the temperature and status</summary>
         /// <param name="temperatureInKelvin">Temperature in Kelvin</param>
@@ -38,8 +38,8 @@ namespace PrisaDex
         /// <param name="approach">QD Field setpoint approach</param>
         /// <param name="fieldMode">QD Field setpoint mode</param>
         /// <returns>Zero for success, non-zero for error</returns>
-        int SetField(double fieldInOe, double rateInOePerSec, QDInstrumentBase.FieldApproach approach,
-            QDInstrumentBase.FieldMode fieldMode);
+        int SetField(double fieldInOe, double rateInOePerSec, QdFieldApproach approach,
+            QdFieldMode fieldMode);
 
         /// <summary>Get the field and status</summary>
         /// <param name="fieldInOe">Field in Oersted</param>

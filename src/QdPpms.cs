@@ -76,13 +76,13 @@ namespace PrisaDex
         public int SetTemperature(
             double temperatureInKelvin,
             double rateInKelvinPerMin,
-            QDInstrumentBase.TemperatureApproach approach)
+            QdTemperatureApproach approach)
         {
             logger.Log($"SetTemperature T={temperatureInKelvin} R={rateInKelvinPerMin}, A={approach}");
 
             try
             {
-                var result = instrument.SetTemperature(temperatureInKelvin, rateInKelvinPerMin, approach);
+                var result = instrument.SetTemperature(temperatureInKelvin, rateInKelvinPerMin, (QDInstrumentBase.TemperatureApproach)approach);
 
                 logger.Log($"SetTemperature T={temperatureInKelvin} R={rateInKelvinPerMin}, A={approach} returns {result}");
 
@@ -136,14 +136,14 @@ namespace PrisaDex
         public int SetField(
             double fieldInOe,
             double rateInOePerSec,
-            QDInstrumentBase.FieldApproach approach,
-            QDInstrumentBase.FieldMode fieldMode)
+            QdFieldApproach approach,
+            QdFieldMode fieldMode)
         {
             logger.Log($"SetField F={fieldInOe} R={rateInOePerSec}, A={approach}, M={fieldMode}");
 
             try
             {
-                var result = instrument.SetField(fieldInOe, rateInOePerSec, approach, fieldMode);
+                var result = instrument.SetField(fieldInOe, rateInOePerSec, (QDInstrumentBase.FieldApproach)approach, (QDInstrumentBase.FieldMode)fieldMode);
 
                 logger.Log($"SetField F={fieldInOe} R={rateInOePerSec}, A={approach}, M={fieldMode} returns {result}");
 

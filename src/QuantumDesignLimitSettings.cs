@@ -113,17 +113,17 @@ namespace PrisaDex
         #region Private methods
 
         /// <summary>
-        /// Default limits per model, in kelvin and tesla. For example, VSM allows 1.6–350 K and up
+        /// Default limits per model, in kelvin and tesla. For example, SVSM allows 1.6–350 K and up
         /// to 7 T.
         /// </summary>
         private void InitializeLimitSettings(QDInstrumentBase.QDInstrumentType qdInstrumentType)
         {
             switch (qdInstrumentType)
             {
-                case QDInstrumentBase.QDInstrumentType.OPTICOOL:
+                case QDInstrumentBase.QDInstrumentType.OptiCool:
                     MinimumTemperatureSetpointInKelvin = 1.8;
                     MaximumTemperatureSetpointInKelvin = 400.0;
-                    MaximumFieldSetpointInTesla = 9.0;
+                    MaximumFieldSetpointInTesla = 7.0;
                     break;
                 case QDInstrumentBase.QDInstrumentType.DynaCool:
                     MinimumTemperatureSetpointInKelvin = 1.9;
@@ -131,11 +131,12 @@ namespace PrisaDex
                     MaximumFieldSetpointInTesla = 9.0;
                     break;
                 case QDInstrumentBase.QDInstrumentType.PPMS:
+                case QDInstrumentBase.QDInstrumentType.VersaLab:
                     MinimumTemperatureSetpointInKelvin = 50.0;
                     MaximumTemperatureSetpointInKelvin = 400.0;
                     MaximumFieldSetpointInTesla = 3.0;
                     break;
-                case QDInstrumentBase.QDInstrumentType.VSM:
+                case QDInstrumentBase.QDInstrumentType.SVSM:
                     MinimumTemperatureSetpointInKelvin = 1.6;
                     MaximumTemperatureSetpointInKelvin = 350.0;
                     MaximumFieldSetpointInTesla = 7.0;

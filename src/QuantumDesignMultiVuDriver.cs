@@ -34,7 +34,7 @@ namespace PrisaDex
     /// polls readings on the dispatcher, and the scriptable getters throw while disconnected.
     /// </summary>
     [Scriptable]
-    public sealed class QuantumDesignMultiVuDriver : InstrumentDriverBase, IQuantumDesignMultiVuDriver
+    public sealed class QuantumDesignMultiVuDriver : InstrumentDriverBase, IQuantumDesignMultiVuDriver, ITemperatureController
     {
         public const string FieldControlStateDataChannelName = "Field Control State";
         public const string FieldMagnitudeDataChannelName = "Field Magnitude";

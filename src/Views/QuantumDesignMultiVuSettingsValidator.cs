@@ -1,4 +1,5 @@
 using System;
+using FluentValidation;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using MCSPlatformCommon.Settings;
@@ -117,6 +118,7 @@ namespace PrisaDex.Views {
                     return Field.Tesla(3.0);
                 case QDInstrumentBase.QDInstrumentType.SVSM:
                 case QDInstrumentBase.QDInstrumentType.OptiCool:
+                case QDInstrumentBase.QDInstrumentType.Unknown:
                     return Field.Tesla(7.0);
                 default:
                     throw new ArgumentOutOfRangeException(nameof(instrument), instrument, "Unsupported instrument type");

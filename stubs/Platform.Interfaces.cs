@@ -1,0 +1,195 @@
+// Plain stand-in for the measurement platform's services (the host program, which cannot be had
+// here): the interfaces the plug-in is handed, with the plain implementations a host would hand
+// in, and the view model bases of its settings pages. Only the members the plug-in calls exist.
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using MCSPlatformCommon.Drivers;
+using PrisaDex.MLInfrastructure.Enums;
+using Prism.Events;
+using Prism.Mvvm;
+using Prism.Regions;
+
+namespace MCSPlatformCommon.Interfaces
+{
+    public interface IDispatcherService
+    {
+        void Invoke(Action action);
+    }
+
+    /// <summary>Runs the work at once on the calling thread, one piece at a time, as a UI thread would.</summary>
+    public sealed class DispatcherService : IDispatcherService
+    {
+        private readonly object sync = new object();
+
+        public void Invoke(Action action)
+        {
+            lock (sync)
+                action();
+        }
+    }
+
+    public interface IUserPreferences : INotifyPropertyChanged
+    {
+        FieldUnits PreferredFieldUnits { get; }
+
+        TemperatureUnits PreferredTemperatureUnits { get; }
+
+        int PreferredFieldDigits { get; }
+
+        int PreferredTemperatureDigits { get; }
+    }
+
+    public sealed class UserPreferences : IUserPreferences
+    {
+        private FieldUnits preferredFieldUnits = FieldUnits.Oersted;
+        private TemperatureUnits preferredTemperatureUnits = TemperatureUnits.Kelvin;
+        private int preferredFieldDigits = 5;
+        private int preferredTemperatureDigits = 4;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public FieldUnits PreferredFieldUnits { get => preferredFieldUnits; set => Set(ref preferredFieldUnits, value); }
+
+        public TemperatureUnits PreferredTemperatureUnits { get => preferredTemperatureUnits; set => Set(ref preferredTemperatureUnits, value); }
+
+        public int PreferredFieldDigits { get => preferredFieldDigits; set => Set(ref preferredFieldDigits, value); }
+
+        public int PreferredTemperatureDigits { get => preferredTemperatureDigits; set => Set(ref preferredTemperatureDigits, value); }
+
+        private void Set<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
+        {
+            storage = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+
+    /// <summary>The platform's runner of scripts and measurements.</summary>
+    public interface IGlobalExecutionService
+    {
+    }
+
+    public sealed class GlobalExecutionService : IGlobalExecutionService
+    {
+    }
+
+    public interface ITimer
+    {
+        TimeSpan Interval { get; set; }
+
+        bool IsEnabled { get; }
+
+        event EventHandler Tick;
+
+        void Start();
+
+        void Stop();
+    }
+
+    /// <summary>Raises Tick on a pool thread at each interval while started.</summary>
+    public sealed class Timer : ITimer
+    {
+        private readonly System.Threading.Timer timer;
+
+        public Timer()
+        {
+            timer = new System.Threading.Timer(_ => { if (IsEnabled) Tick?.Invoke(this, EventArgs.Empty); });
+        }
+
+        public event EventHandler Tick;
+
+        public TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(1);
+
+        public bool IsEnabled { get; private set; }
+
+        public void Start()
+        {
+            IsEnabled = true;
+            timer.Change(Interval, Interval);
+        }
+
+        public void Stop()
+        {
+            IsEnabled = false;
+            timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+        }
+    }
+
+    public interface IUtilityTemplateService
+    {
+    }
+
+    public interface IMonitorPaneTemplateService
+    {
+        /// <summary>Adds a pane for the driver and returns the name it is kept under.</summary>
+        string AddTemplate(InstrumentDriverBase driver);
+
+        IMonitorPaneTemplate GetTemplate(string templateName);
+    }
+
+    /// <summary>One driver's pane in the platform's monitor.</summary>
+    public interface IMonitorPaneTemplate
+    {
+        string Header { get; set; }
+
+        object EmbeddedView { get; set; }
+
+        string Value { get; set; }
+
+        string Status { get; set; }
+
+        bool ValueVisible { get; set; }
+
+        bool StatusVisible { get; set; }
+
+        bool StatusTooltipVisible { get; set; }
+
+        bool ConnectionSwitchEnabled { get; set; }
+
+        void ShowErrorDialog(string headline, string message, MessageBoxImage image);
+
+        void ReportMonitorPaneOperationException(Exception exception, string context);
+
+        void ReportMonitorPaneOperationExceptionAndDisconnect(Exception exception, string context);
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Utilities.ViewModels
+{
+    using MCSPlatformCommon.Interfaces;
+
+    /// <summary>Base of a page that edits one settings object, handed over on navigation.</summary>
+    public abstract class SettingViewModelBase<T> : BindableBase
+    {
+        protected SettingViewModelBase(IEventAggregator eventAggregator)
+        {
+        }
+
+        public T Model { get; set; }
+
+        public virtual void OnNavigatedTo(NavigationContext navigationContext)
+        {
+        }
+    }
+
+    /// <summary>Base of a tab of a device's settings.</summary>
+    public abstract class DeviceSettingsTabViewModelBase : BindableBase
+    {
+        private string title;
+
+        protected DeviceSettingsTabViewModelBase(IEventAggregator eventAggregator, IGlobalExecutionService globalExecutionService)
+        {
+        }
+
+        public string Title
+        {
+            get => title;
+            set => SetProperty(ref title, value);
+        }
+
+        public virtual void OnNavigatedTo(NavigationContext navigationContext)
+        {
+        }
+    }
+}
