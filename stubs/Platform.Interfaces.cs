@@ -18,14 +18,18 @@ namespace MCSPlatformCommon.Interfaces
         void Invoke(Action action);
     }
 
-    /// <summary>Runs the work at once on the calling thread, one piece at a time, as a UI thread would.</summary>
+    /// <summary>Stands for the platform's one UI thread: whatever holds this lock runs alone.</summary>
+    internal static class UiThread
+    {
+        internal static readonly object Sync = new object();
+    }
+
+    /// <summary>Runs the work at once on the calling thread, alone, as on the UI thread.</summary>
     public sealed class DispatcherService : IDispatcherService
     {
-        private readonly object sync = new object();
-
         public void Invoke(Action action)
         {
-            lock (sync)
+            lock (UiThread.Sync)
                 action();
         }
     }
@@ -87,14 +91,22 @@ namespace MCSPlatformCommon.Interfaces
         void Stop();
     }
 
-    /// <summary>Raises Tick on a pool thread at each interval while started.</summary>
+    /// <summary>
+    /// Raises Tick at each interval while started, alone as on the UI thread; once Stop returns no
+    /// tick is running or comes.
+    /// </summary>
     public sealed class Timer : ITimer
     {
         private readonly System.Threading.Timer timer;
 
         public Timer()
         {
-            timer = new System.Threading.Timer(_ => { if (IsEnabled) Tick?.Invoke(this, EventArgs.Empty); });
+            timer = new System.Threading.Timer(_ =>
+            {
+                lock (UiThread.Sync)
+                    if (IsEnabled)
+                        Tick?.Invoke(this, EventArgs.Empty);
+            });
         }
 
         public event EventHandler Tick;
@@ -111,8 +123,11 @@ namespace MCSPlatformCommon.Interfaces
 
         public void Stop()
         {
-            IsEnabled = false;
-            timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            lock (UiThread.Sync)
+            {
+                IsEnabled = false;
+                timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            }
         }
     }
 
