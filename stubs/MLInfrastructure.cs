@@ -79,7 +79,7 @@ namespace PrisaDex.MLInfrastructure
     }
 
     /// <summary>A magnetic field with its units.</summary>
-    [TypeConverter(typeof(QuantityConverter))]
+    [TypeConverter(typeof(FieldConverter))]
     public sealed class Field : Quantity<FieldUnits>
     {
         public Field(double? value, FieldUnits units) : base(value, units)
@@ -97,7 +97,7 @@ namespace PrisaDex.MLInfrastructure
     }
 
     /// <summary>A temperature with its units.</summary>
-    [TypeConverter(typeof(QuantityConverter))]
+    [TypeConverter(typeof(TemperatureConverter))]
     public sealed class Temperature : Quantity<TemperatureUnits>
     {
         private const double ZeroCelsiusInKelvin = 273.15;
@@ -143,7 +143,7 @@ namespace PrisaDex.MLInfrastructure
     }
 
     /// <summary>Reads a field or temperature from text such as "1.5 T" or "300 K", for entry boxes.</summary>
-    public sealed class QuantityConverter : TypeConverter
+    public abstract class QuantityConverter<TUnits> : TypeConverter where TUnits : Enum
     {
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) =>
             sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
@@ -155,15 +155,22 @@ namespace PrisaDex.MLInfrastructure
             var parts = text.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
             var number = double.Parse(parts[0], culture ?? CultureInfo.CurrentCulture);
             var symbol = parts.Length > 1 ? parts[1].Trim() : null;
-            var quantityType = context?.PropertyDescriptor?.PropertyType;
-            if (quantityType == typeof(Temperature) || symbol == "K" || symbol == "°C")
-                return new Temperature(number, Parse<TemperatureUnits>(symbol));
-            return new Field(number, Parse<FieldUnits>(symbol));
+            var units = Enum.GetValues(typeof(TUnits)).Cast<TUnits>()
+                .FirstOrDefault(u => symbol == null || u.GetDescription() == symbol || u.ToString() == symbol);
+            return Create(number, units);
         }
 
-        private static TUnits Parse<TUnits>(string symbol) where TUnits : Enum =>
-            Enum.GetValues(typeof(TUnits)).Cast<TUnits>()
-                .FirstOrDefault(units => symbol == null || units.GetDescription() == symbol || units.ToString() == symbol);
+        protected abstract object Create(double value, TUnits units);
+    }
+
+    public sealed class FieldConverter : QuantityConverter<FieldUnits>
+    {
+        protected override object Create(double value, FieldUnits units) => new Field(value, units);
+    }
+
+    public sealed class TemperatureConverter : QuantityConverter<TemperatureUnits>
+    {
+        protected override object Create(double value, TemperatureUnits units) => new Temperature(value, units);
     }
 }
 
