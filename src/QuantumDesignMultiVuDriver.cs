@@ -310,7 +310,7 @@ namespace PrisaDex
         public QdFieldStatus FieldStatus { get; private set; }
 
         [Scriptable]
-        public bool HasFieldControlError => FieldControlState != FieldControlState.Off;
+        public bool HasFieldControlError => FieldControlState == FieldControlState.Error;
 
         /// <summary>
         /// DrivenEquilibration also counts as ramping, so waiters see the field as still settling.
@@ -1475,7 +1475,7 @@ namespace PrisaDex
             if (QdSettings.FieldRampDelayInMs < 5000)
             {
                 var message =
-                    $"{DriverName}:  The {nameof(QdSettings.FieldRampDelayInMs)} of {QdSettings.FieldRampDelayInMs} is less than the recommended minimum of 5000 s";
+                    $"{DriverName}:  The {nameof(QdSettings.FieldRampDelayInMs)} of {QdSettings.FieldRampDelayInMs} is less than the recommended minimum of 5000 ms";
                 Log(message, Category.Exception);
             }
         }

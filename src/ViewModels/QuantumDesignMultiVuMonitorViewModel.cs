@@ -122,7 +122,7 @@ namespace PrisaDex.ViewModels
             {
                 var minField = PrisaDex.MLInfrastructure.Field.Oersted(-driver.QdSettings.MaxFieldInOe);
                 var maxField = PrisaDex.MLInfrastructure.Field.Oersted(driver.QdSettings.MaxFieldInOe);
-                return $"Input a field between {minField}/s and {maxField}/s";
+                return $"Input a field between {minField} and {maxField}";
             }
         }
 
