@@ -2,6 +2,7 @@
 // here): the interfaces the plug-in is handed, with the plain implementations a host would hand
 // in, and the view model bases of its settings pages. Only the members the plug-in calls exist.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -167,6 +168,60 @@ namespace MCSPlatformCommon.Interfaces
         void ReportMonitorPaneOperationException(Exception exception, string context);
 
         void ReportMonitorPaneOperationExceptionAndDisconnect(Exception exception, string context);
+    }
+
+    /// <summary>The platform's monitor: one pane for each driver added to it.</summary>
+    public sealed class MonitorPaneTemplateService : IMonitorPaneTemplateService
+    {
+        private readonly Dictionary<string, IMonitorPaneTemplate> templates = new Dictionary<string, IMonitorPaneTemplate>();
+
+        public string AddTemplate(InstrumentDriverBase driver)
+        {
+            var templateName = $"{driver.DriverName}:{driver.Name}";
+            templates[templateName] = new MonitorPaneTemplate(driver);
+            return templateName;
+        }
+
+        public IMonitorPaneTemplate GetTemplate(string templateName) => templates[templateName];
+    }
+
+    /// <summary>A pane that keeps what the driver shows in it and writes its errors to the console.</summary>
+    public sealed class MonitorPaneTemplate : IMonitorPaneTemplate
+    {
+        private readonly InstrumentDriverBase driver;
+
+        public MonitorPaneTemplate(InstrumentDriverBase driver)
+        {
+            this.driver = driver;
+        }
+
+        public string Header { get; set; }
+
+        public object EmbeddedView { get; set; }
+
+        public string Value { get; set; }
+
+        public string Status { get; set; }
+
+        public bool ValueVisible { get; set; }
+
+        public bool StatusVisible { get; set; }
+
+        public bool StatusTooltipVisible { get; set; }
+
+        public bool ConnectionSwitchEnabled { get; set; }
+
+        public void ShowErrorDialog(string headline, string message, MessageBoxImage image) =>
+            Console.Error.WriteLine($"{image}: {headline}{Environment.NewLine}{message}");
+
+        public void ReportMonitorPaneOperationException(Exception exception, string context) =>
+            Console.Error.WriteLine($"{Header}: {context}: {exception.Message}");
+
+        public void ReportMonitorPaneOperationExceptionAndDisconnect(Exception exception, string context)
+        {
+            ReportMonitorPaneOperationException(exception, context);
+            driver.Connected = false;
+        }
     }
 }
 
