@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.DataFeed;
@@ -15,6 +14,7 @@ using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Models;
 using MCSPlatformCommon.Models.Events;
 using MCSPlatformCommon.Settings;
+using Prism.Mvvm;
 
 namespace MCSPlatformCommon.Communicators
 {
@@ -87,7 +87,7 @@ namespace MCSPlatformCommon.Drivers
         public InstrumentDriverBase CreateDriver(string driverName, DeviceSettings settings) => drivers[driverName].Factory(settings);
     }
 
-    public abstract class InstrumentDriverBase : INotifyPropertyChanged
+    public abstract class InstrumentDriverBase : BindableBase
     {
         private readonly List<Action> disconnectCallbacks = new List<Action>();
 
@@ -95,8 +95,6 @@ namespace MCSPlatformCommon.Drivers
         protected InstrumentDriverBase(ICommunicator communicator)
         {
         }
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public virtual bool Connected { get; set; }
 
@@ -163,18 +161,6 @@ namespace MCSPlatformCommon.Drivers
             foreach (var channel in DataChannels.Values)
                 channel.UpdateCurrentValue(null);
         }
-
-        protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(storage, value))
-                return false;
-            storage = value;
-            RaisePropertyChanged(propertyName);
-            return true;
-        }
-
-        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }
 

@@ -6,23 +6,21 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using FluentValidation;
 using FluentValidation.Results;
 using MCSPlatformCommon.Drivers;
 using PrisaDex.MLInfrastructure;
+using Prism.Mvvm;
 using Prism.Regions;
 
 namespace MCSPlatformCommon.Settings
 {
     [DataContract(Namespace = "")]
-    public abstract class SettingsBase : INotifyPropertyChanged
+    public abstract class SettingsBase : BindableBase
     {
         private ValidationResult validationResult = new ValidationResult();
         private string name;
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         [DataMember]
         public string Name
@@ -48,18 +46,6 @@ namespace MCSPlatformCommon.Settings
         }
 
         protected abstract ValidationResult Validate();
-
-        protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (Equals(storage, value))
-                return false;
-            storage = value;
-            RaisePropertyChanged(propertyName);
-            return true;
-        }
-
-        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         public override bool Equals(object obj) =>
             obj is SettingsBase other && other.GetType() == GetType() &&
