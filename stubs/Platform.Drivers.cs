@@ -57,7 +57,7 @@ namespace MCSPlatformCommon.Drivers
         Disconnected, Ready, Busy, Setpoint, Paused, Error, Ramping, RampingAndEnabledSampleOutOfRange
     }
 
-    public enum FieldControlState { Disconnected, Unknown, Off, Busy, Ready, Error, RampingMagnet, DrivenEquilibration }
+    public enum FieldControlState { Disconnected, Unknown, Busy, Ready, Error, RampingMagnet, DrivenEquilibration }
 
     /// <summary>A driver that reads temperatures from named sensors and sets them through named controls.</summary>
     public interface ITemperatureController

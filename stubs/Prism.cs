@@ -144,15 +144,13 @@ namespace Prism.Regions
         public NavigationParameters Parameters { get; }
     }
 
+    /// <summary>How a navigation ended: the error that stopped it, if any.</summary>
     public sealed class NavigationResult
     {
-        public NavigationResult(bool? result, Exception error = null)
+        public NavigationResult(Exception error)
         {
-            Result = result;
             Error = error;
         }
-
-        public bool? Result { get; }
 
         public Exception Error { get; }
     }
