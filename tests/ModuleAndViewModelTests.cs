@@ -56,8 +56,9 @@ namespace QuantumDesignDriver.Tests
             driver.Connected = true;
             Assert.Equal(Field.Oersted(2000), monitor.FieldRampRateUserEntry);
             Assert.Equal(10, monitor.TemperatureRampRateSetPoint);
-            TestPlatform.WaitFor(() => monitor.GoToFieldCommand.CanExecute(null));
+            TestPlatform.WaitFor(() => driver.TemperatureControlStateDataChannel.Value != null);
 
+            Assert.True(monitor.GoToFieldCommand.CanExecute(null));
             Assert.Equal("0 Oe", monitor.Field);
             Assert.Equal("300 K", monitor.Temperature);
             Assert.Equal("300 K", monitor.SetPointTemperature);
