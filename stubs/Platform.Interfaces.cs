@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using MCSPlatformCommon.Drivers;
 using PrisaDex.MLInfrastructure.Enums;
@@ -46,28 +45,20 @@ namespace MCSPlatformCommon.Interfaces
         int PreferredTemperatureDigits { get; }
     }
 
-    public sealed class UserPreferences : IUserPreferences
+    public sealed class UserPreferences : BindableBase, IUserPreferences
     {
         private FieldUnits preferredFieldUnits = FieldUnits.Oersted;
         private TemperatureUnits preferredTemperatureUnits = TemperatureUnits.Kelvin;
         private int preferredFieldDigits = 5;
         private int preferredTemperatureDigits = 4;
 
-        public event PropertyChangedEventHandler PropertyChanged;
+        public FieldUnits PreferredFieldUnits { get => preferredFieldUnits; set => SetProperty(ref preferredFieldUnits, value); }
 
-        public FieldUnits PreferredFieldUnits { get => preferredFieldUnits; set => Set(ref preferredFieldUnits, value); }
+        public TemperatureUnits PreferredTemperatureUnits { get => preferredTemperatureUnits; set => SetProperty(ref preferredTemperatureUnits, value); }
 
-        public TemperatureUnits PreferredTemperatureUnits { get => preferredTemperatureUnits; set => Set(ref preferredTemperatureUnits, value); }
+        public int PreferredFieldDigits { get => preferredFieldDigits; set => SetProperty(ref preferredFieldDigits, value); }
 
-        public int PreferredFieldDigits { get => preferredFieldDigits; set => Set(ref preferredFieldDigits, value); }
-
-        public int PreferredTemperatureDigits { get => preferredTemperatureDigits; set => Set(ref preferredTemperatureDigits, value); }
-
-        private void Set<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
-        {
-            storage = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
+        public int PreferredTemperatureDigits { get => preferredTemperatureDigits; set => SetProperty(ref preferredTemperatureDigits, value); }
     }
 
     /// <summary>The platform's runner of scripts and measurements.</summary>
