@@ -153,10 +153,11 @@ namespace PrisaDex
         {
             var quantumDesignSettings = (QuantumDesignMultiVuSettings)base.Copy();
 
-            // The copy references the same dictionary and limit objects as this instance, not new
-            // ones.
+            // The copy references the same dictionary, limit objects and validator as this
+            // instance, not new ones.
             quantumDesignSettings.LimitSettingsDictionary = LimitSettingsDictionary;
             quantumDesignSettings.ActiveLimitSettings = ActiveLimitSettings;
+            quantumDesignSettings.validator = validator;
 
             quantumDesignSettings.TemperatureRampRateInKPerMinute = TemperatureRampRateInKPerMinute;
             quantumDesignSettings.MaxTemperatureRampRateInKPerMinute = MaxTemperatureRampRateInKPerMinute;
@@ -272,10 +273,11 @@ namespace PrisaDex
 
             //earlier versions stored MaxFieldInOe and MaxTemperatureInK
             var interfaceSettings = (QuantumDesignMultiVuInterfaceSettings)CurrentInterfaceSettings;
-            // Rebinds ActiveLimitSettings to the entry for the saved instrument model, since it is
-            // not serialized itself.
+            // Rebinds ActiveLimitSettings and the validator to the saved instrument model, since
+            // neither is serialized itself.
             var limitSettings = LimitSettingsDictionary[interfaceSettings.Instrument];
             ActiveLimitSettings = limitSettings;
+            validator = new QuantumDesignMultiVuSettingsValidator(interfaceSettings.Instrument);
             // Reapplies the limit values read through the Min/Max properties onto the selected
             // model's entry.
             limitSettings.MinimumTemperatureSetpointInKelvin = MinTemperatureInK;

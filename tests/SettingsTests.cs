@@ -72,12 +72,13 @@ namespace QuantumDesignDriver.Tests
         }
 
         [Fact]
-        public void Copy_and_a_json_round_trip_give_equal_settings()
+        public void Copy_and_a_json_round_trip_give_equal_settings_with_the_model_rules()
         {
             var settings = new QuantumDesignMultiVuSettings { Name = "Cryostat", FieldRampRateInOePerSecond = 150 };
             settings.QdInterfaceSettings.Instrument = QDInstrumentBase.QDInstrumentType.PPMS;
             settings.QdInterfaceSettings.IpAddress = "127.0.0.2";
             settings.FieldAtFinish = Field.Tesla(1);
+            settings.MinTemperatureInK = 10;
 
             var copy = settings.Copy();
             var read = JsonConvert.DeserializeObject<QuantumDesignMultiVuSettings>(
@@ -85,6 +86,10 @@ namespace QuantumDesignDriver.Tests
 
             Assert.Equal(settings, copy);
             Assert.Equal(settings, read);
+            // Both keep the PPMS rules.
+            Assert.False(copy.ValidateModel());
+            Assert.Equal("Min temperature must be >= 50 K", copy.ValidationResult.Errors.Single().ErrorMessage);
+            Assert.Equal("Min temperature must be >= 50 K", read.ValidationResult.Errors.Single().ErrorMessage);
             Assert.Equal(QDInstrumentBase.QDInstrumentType.PPMS, read.QdInterfaceSettings.Instrument);
             Assert.Equal(30000, read.MaxFieldInOe, 6);
             Assert.NotEqual(settings, new QuantumDesignMultiVuSettings { Name = "Cryostat" });
