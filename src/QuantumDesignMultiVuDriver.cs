@@ -1077,7 +1077,9 @@ namespace PrisaDex
 
             Temperature rampRateInKelvin =
                 temperature.Units.CreateTemperature(rampRateInDegreesPerMinute).ConvertTo(TemperatureUnits.Kelvin);
-            double rampRateInK = ThrowIfNoValue(rampRateInKelvin.Value);
+            // A rate is a difference of temperatures, so the unit's zero in kelvin is taken off.
+            double rampRateInK = ThrowIfNoValue(rampRateInKelvin.Value) -
+                ThrowIfNoValue(temperature.Units.CreateTemperature(0).ConvertTo(TemperatureUnits.Kelvin).Value);
             // The rate is clamped after conversion, so the limit is applied in K/min.
             rampRateInK = ClampTemperatureRampRate(rampRateInK);
 

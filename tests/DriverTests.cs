@@ -6,6 +6,7 @@ using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
 using PrisaDex;
 using PrisaDex.MLInfrastructure;
+using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 using QuantumDesign.QDInstrument;
 using Xunit;
@@ -110,6 +111,8 @@ namespace QuantumDesignDriver.Tests
             driver.StartGoToTemperature("Sample", Temperature.Kelvin(260), 2);
             Assert.Equal("260,2,1", driver.Query("TEMP?"));
             Assert.Equal(Temperature.Kelvin(260), driver.SetPointTemperature);
+            driver.StartGoToTemperature(new Temperature(26.5, TemperatureUnits.Celsius), 4);
+            Assert.Equal("299.65,4,1", driver.Query("TEMP?"));
             driver.Connected = false;
         }
 
