@@ -22,10 +22,7 @@ namespace QuantumDesignDriver.Tests
         {
             var driver = platform.NewDriver();
             driver.QdSettings.QdInterfaceSettings.CommunicationLoggerName = "QdDriverTest" + Guid.NewGuid();
-            driver.FieldMagnitudeDataChannel = driver.FieldSetpointDataChannel = driver.FieldControlStateDataChannel =
-                driver.TemperatureMagnitudeDataChannel = driver.TemperatureSetpointDataChannel =
-                    driver.TemperatureControlStateDataChannel = new MCSPlatformCommon.DataFeed.DataChannel(
-                        "Cryostat", "all", "all", MCSPlatformCommon.Models.DataType.Real, 500);
+            TestPlatform.WithChannels(driver);
 
             driver.Connected = true;
             TestPlatform.WaitFor(() => driver.Temperature != null);

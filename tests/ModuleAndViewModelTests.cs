@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using MCSPlatformCommon.DataFeed;
-using MCSPlatformCommon.Models;
 using PrisaDex;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.ViewModels;
@@ -43,13 +41,7 @@ namespace QuantumDesignDriver.Tests
         [Fact]
         public void The_monitor_shows_channel_readings_seeds_entries_on_connect_and_gates_go_to_field()
         {
-            var driver = platform.NewDriver();
-            driver.FieldMagnitudeDataChannel = new DataChannel("Cryostat", "field", "field", DataType.Real, 500);
-            driver.FieldSetpointDataChannel = new DataChannel("Cryostat", "setpoint", "setpoint", DataType.Real, 500);
-            driver.TemperatureMagnitudeDataChannel = new DataChannel("Cryostat", "t", "t", DataType.RealMultiUnits, 500);
-            driver.TemperatureSetpointDataChannel = new DataChannel("Cryostat", "t set", "t set", DataType.RealMultiUnits, 500);
-            driver.FieldControlStateDataChannel = new DataChannel("Cryostat", "state", "state", DataType.String, 500);
-            driver.TemperatureControlStateDataChannel = new DataChannel("Cryostat", "t state", "t state", DataType.String, 500);
+            var driver = TestPlatform.WithChannels(platform.NewDriver());
             var monitor = new QuantumDesignMultiVuMonitorViewModel(driver, null, platform.Preferences);
             Assert.Equal("--", monitor.Field);
 

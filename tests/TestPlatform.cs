@@ -71,19 +71,10 @@ namespace QuantumDesignDriver.Tests
         public QuantumDesignMultiVuDriver NewDriver(QDInstrumentBase.QDInstrumentType instrument = QDInstrumentBase.QDInstrumentType.DynaCool) =>
             (QuantumDesignMultiVuDriver)Registry.CreateDriver("QDMultiVu", Settings(instrument));
 
-        /// <summary>
-        /// Gives the driver the data channels that AddToMonitorPane would create (it names a WPF
-        /// view), connects it, and waits for the first refresh.
-        /// </summary>
+        /// <summary>Connects a driver that has its data channels, and waits for the first refresh.</summary>
         public QuantumDesignMultiVuDriver Connected(QDInstrumentBase.QDInstrumentType instrument = QDInstrumentBase.QDInstrumentType.DynaCool)
         {
-            var driver = NewDriver(instrument);
-            driver.FieldMagnitudeDataChannel = Channel(driver);
-            driver.FieldSetpointDataChannel = Channel(driver);
-            driver.FieldControlStateDataChannel = Channel(driver);
-            driver.TemperatureMagnitudeDataChannel = Channel(driver);
-            driver.TemperatureSetpointDataChannel = Channel(driver);
-            driver.TemperatureControlStateDataChannel = Channel(driver);
+            var driver = WithChannels(NewDriver(instrument));
             driver.Connected = true;
             WaitFor(() => driver.TemperatureControlStateDataChannel.Value != null);
             return driver;
@@ -97,6 +88,18 @@ namespace QuantumDesignDriver.Tests
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out");
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>Gives the driver the data channels that AddToMonitorPane would create (it names a WPF view).</summary>
+        public static QuantumDesignMultiVuDriver WithChannels(QuantumDesignMultiVuDriver driver)
+        {
+            driver.FieldMagnitudeDataChannel = Channel(driver);
+            driver.FieldSetpointDataChannel = Channel(driver);
+            driver.FieldControlStateDataChannel = Channel(driver);
+            driver.TemperatureMagnitudeDataChannel = Channel(driver);
+            driver.TemperatureSetpointDataChannel = Channel(driver);
+            driver.TemperatureControlStateDataChannel = Channel(driver);
+            return driver;
         }
 
         private static DataChannel Channel(QuantumDesignMultiVuDriver driver) =>
