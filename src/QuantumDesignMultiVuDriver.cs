@@ -144,7 +144,8 @@ namespace PrisaDex
                     CommunicationLogger.Log(settings.BuildLogString());
 
                     // Initialize runs even if Connect fails, which starts the timer. Ticks are
-                    // then ignored because Connected stays false.
+                    // then ignored because Connected stays false, and a retry attaches no second
+                    // handler.
                     connected = qd.Connect(settings, CommunicationLogger);
                     // LastIdQueryResponse holds the instrument type name when connected and is
                     // empty otherwise.
@@ -841,8 +842,8 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// This is called on every successful change to Connected = true. It must stay paired with
-        /// Disconnect, because each call adds another Tick handler.
+        /// This is called on every change to Connected = true, successful or not. It detaches the
+        /// Tick handler before attaching it, so a failed connect and its retries keep one handler.
         /// </summary>
         public override void Initialize()
         {
@@ -853,6 +854,7 @@ namespace PrisaDex
             fieldRampRate = Field.Oersted(QdSettings.FieldRampRateInOePerSecond);
             TemperatureRampRatePerMinute = Temperature.Kelvin(QdSettings.TemperatureRampRateInKPerMinute);
 
+            updateTimer.Tick -= RefreshTimer_OnTick;
             updateTimer.Tick += RefreshTimer_OnTick;
             updateTimer.Start();
         }

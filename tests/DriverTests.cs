@@ -4,11 +4,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
 using PrisaDex;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 using QuantumDesign.QDInstrument;
+using Unity;
 using Xunit;
 
 namespace QuantumDesignDriver.Tests
@@ -35,6 +37,21 @@ namespace QuantumDesignDriver.Tests
             Assert.Contains("QD MultiVu connection status = True", log);
             Assert.Contains("GetTemperature T=300 S=Stable, returns 0", log);
             Assert.EndsWith("Disconnecting from QD MultiVu" + Environment.NewLine, log);
+        }
+
+        [Fact]
+        public void A_failed_connect_that_is_retried_leaves_one_refresh_handler()
+        {
+            var timer = new CountingTimer();
+            platform.Container.Instance.RegisterInstance<ITimer>(timer);
+            platform.Container.Instance.RegisterInstance<IQdPpms>(new UnreachableLink());
+            var driver = platform.NewDriver();
+
+            driver.Connected = true;
+            driver.Connected = true;
+
+            Assert.False(driver.Connected);
+            Assert.Equal(1, timer.Handlers);
         }
 
         [Fact]
@@ -272,6 +289,50 @@ namespace QuantumDesignDriver.Tests
             Assert.True(platform.Logger.Has("Call Complete: Qd.SetTemperature(1000, 10, FastSettle). Response: 1", Category.Debug));
             Assert.False(platform.Logger.Has("Call failed", Category.Exception));
             driver.Connected = false;
+        }
+
+        /// <summary>The platform's timer, counting its Tick handlers.</summary>
+        private sealed class CountingTimer : ITimer
+        {
+            public event EventHandler Tick;
+
+            public int Handlers => Tick?.GetInvocationList().Length ?? 0;
+
+            public TimeSpan Interval { get; set; }
+
+            public bool IsEnabled { get; private set; }
+
+            public void Start() => IsEnabled = true;
+
+            public void Stop() => IsEnabled = false;
+        }
+
+        /// <summary>An instrument link whose instrument does not answer, so each connect fails.</summary>
+        private sealed class UnreachableLink : IQdPpms
+        {
+            public bool Connect(QuantumDesignMultiVuInterfaceSettings interfaceSettings, ICommunicationLogger communicationLogger) => false;
+
+            public void Disconnect()
+            {
+            }
+
+            public int SetTemperature(double temperatureInKelvin, double rateInKelvinPerMin, QdTemperatureApproach approach) => throw new NotSupportedException();
+
+            public int GetTemperature(out double temperatureInKelvin, out QDInstrumentBase.TemperatureStatus status) => throw new NotSupportedException();
+
+            public int SetField(double fieldInOe, double rateInOePerSec, QdFieldApproach approach, QdFieldMode fieldMode) => throw new NotSupportedException();
+
+            public int GetField(out double fieldInOe, out QDInstrumentBase.FieldStatus status) => throw new NotSupportedException();
+
+            public int GetTemperatureSetpoints(out double temperature, out double rate, out QdTemperatureApproach approach) => throw new NotSupportedException();
+
+            public int GetFieldSetpoints(out double field, out double rate, out QdFieldApproach approach, out QdFieldMode mode) => throw new NotSupportedException();
+
+            public int GetTempLimits(out double minTemp, out double maxTemp, out double minRate, out double maxRate) => throw new NotSupportedException();
+
+            public int GetMagnetLimits(out double maxField, out double minRate, out double maxRate) => throw new NotSupportedException();
+
+            public int SendCommand(string command, out string reply, out string error) => throw new NotSupportedException();
         }
     }
 }
