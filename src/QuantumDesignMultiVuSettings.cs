@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.Serialization;
 using FluentValidation;
 using FluentValidation.Results;
@@ -153,10 +154,17 @@ namespace PrisaDex
         {
             var quantumDesignSettings = (QuantumDesignMultiVuSettings)base.Copy();
 
-            // The copy references the same dictionary, limit objects and validator as this
-            // instance, not new ones.
-            quantumDesignSettings.LimitSettingsDictionary = LimitSettingsDictionary;
-            quantumDesignSettings.ActiveLimitSettings = ActiveLimitSettings;
+            // The copy gets its own dictionary and limit objects, so editing its limits leaves
+            // this instance's alone. The validator holds no values and is shared.
+            quantumDesignSettings.LimitSettingsDictionary = LimitSettingsDictionary.ToDictionary(
+                entry => entry.Key,
+                entry => new QuantumDesignLimitSettings(entry.Key)
+                {
+                    MinimumTemperatureSetpointInKelvin = entry.Value.MinimumTemperatureSetpointInKelvin,
+                    MaximumTemperatureSetpointInKelvin = entry.Value.MaximumTemperatureSetpointInKelvin,
+                    MaximumFieldSetpointInTesla = entry.Value.MaximumFieldSetpointInTesla
+                });
+            quantumDesignSettings.ActiveLimitSettings = quantumDesignSettings.LimitSettingsDictionary[QdInterfaceSettings.Instrument];
             quantumDesignSettings.validator = validator;
 
             quantumDesignSettings.TemperatureRampRateInKPerMinute = TemperatureRampRateInKPerMinute;
@@ -276,15 +284,21 @@ namespace PrisaDex
             // Rebinds ActiveLimitSettings and the validator to the saved instrument model, since
             // neither is serialized itself.
             var limitSettings = LimitSettingsDictionary[interfaceSettings.Instrument];
+            // A file without the dictionary keeps the constructor's entries, and the limit values
+            // it held went through the Min/Max properties into the entry active while reading.
+            // They are reapplied onto the selected model's entry before it becomes the active one.
+            // A file with the dictionary replaces its entries, and its values stand.
+            if (LimitSettingsDictionary.Values.Any(entry => ReferenceEquals(entry, ActiveLimitSettings)))
+            {
+                limitSettings.MinimumTemperatureSetpointInKelvin = MinTemperatureInK;
+                limitSettings.MaximumTemperatureSetpointInKelvin = MaxTemperatureInK;
+
+                // Converts oersted back to tesla for storage. For example, 50000 Oe becomes 5 T.
+                limitSettings.MaximumFieldSetpointInTesla = Field.Oersted(MaxFieldInOe).ConvertTo(FieldUnits.T).Value.GetValueOrDefault();
+            }
+
             ActiveLimitSettings = limitSettings;
             validator = new QuantumDesignMultiVuSettingsValidator(interfaceSettings.Instrument);
-            // Reapplies the limit values read through the Min/Max properties onto the selected
-            // model's entry.
-            limitSettings.MinimumTemperatureSetpointInKelvin = MinTemperatureInK;
-            limitSettings.MaximumTemperatureSetpointInKelvin = MaxTemperatureInK;
-
-            // Converts oersted back to tesla for storage. For example, 50000 Oe becomes 5 T.
-            limitSettings.MaximumFieldSetpointInTesla = Field.Oersted(MaxFieldInOe).ConvertTo(FieldUnits.T).Value.GetValueOrDefault();
 
             ValidateModel();
         }

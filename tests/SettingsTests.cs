@@ -13,11 +13,8 @@ namespace QuantumDesignDriver.Tests
     public class SettingsTests
     {
         // The platform's settings files: interfaces keep their types, and a member a file lacks
-        // reads as unset.
-        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings
-        {
-            TypeNameHandling = TypeNameHandling.Auto, DefaultValueHandling = DefaultValueHandling.Populate
-        };
+        // keeps the constructor's value.
+        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
 
         private static QDInstrumentBase.QDInstrumentType[] Models =>
             Enum.GetValues(typeof(QDInstrumentBase.QDInstrumentType)).Cast<QDInstrumentBase.QDInstrumentType>().ToArray();
@@ -93,19 +90,30 @@ namespace QuantumDesignDriver.Tests
             Assert.Equal(QDInstrumentBase.QDInstrumentType.PPMS, read.QdInterfaceSettings.Instrument);
             Assert.Equal(30000, read.MaxFieldInOe, 6);
             Assert.NotEqual(settings, new QuantumDesignMultiVuSettings { Name = "Cryostat" });
+            // Editing the copy's limits leaves the original's alone.
+            ((QuantumDesignMultiVuSettings)copy).MaxFieldInOe = 20000;
+            Assert.Equal(30000, settings.MaxFieldInOe, 6);
+            Assert.NotEqual(settings, copy);
         }
 
         [Fact]
-        public void An_older_file_without_delays_gets_the_defaults()
+        public void An_older_file_gets_default_delays_and_its_limits_on_the_saved_model()
         {
-            var saved = JObject.Parse(JsonConvert.SerializeObject(new QuantumDesignMultiVuSettings(), Json));
+            var saved = JObject.Parse(JsonConvert.SerializeObject(TestPlatform.Settings(QDInstrumentBase.QDInstrumentType.PPMS), Json));
             saved.Remove(nameof(QuantumDesignMultiVuSettings.FieldRampDelayInMs));
-            saved.Remove(nameof(QuantumDesignMultiVuSettings.TemperatureRampDelayInMs));
+            saved[nameof(QuantumDesignMultiVuSettings.TemperatureRampDelayInMs)] = 100;
+            saved.Remove("LimitSettingsDictionary");
+            saved[nameof(QuantumDesignMultiVuSettings.MinTemperatureInK)] = 60;
+            saved[nameof(QuantumDesignMultiVuSettings.MaxTemperatureInK)] = 350;
+            saved[nameof(QuantumDesignMultiVuSettings.MaxFieldInOe)] = 20000;
 
             var read = JsonConvert.DeserializeObject<QuantumDesignMultiVuSettings>(saved.ToString(), Json);
 
             Assert.Equal(7000, read.FieldRampDelayInMs);
             Assert.Equal(500, read.TemperatureRampDelayInMs);
+            Assert.Equal(60, read.MinTemperatureInK);
+            Assert.Equal(350, read.MaxTemperatureInK);
+            Assert.Equal(20000, read.MaxFieldInOe, 6);
             Assert.True(read.ValidationResult.IsValid);
         }
 
