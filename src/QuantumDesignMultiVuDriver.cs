@@ -1107,11 +1107,11 @@ namespace PrisaDex
             }
             else
             {
-                Log($"Call Complete: Qd.SetTemperature({valueInKelvin}, {rampRateInDegreesPerMinute}, " +
+                Log($"Call Complete: Qd.SetTemperature({valueInKelvin}, {rampRateInK}, " +
                     $"{QdSettings.DefaultTemperatureApproach}). Response: {response}", Category.Debug);
             }
 
-            TemperatureRampRatePerMinute = Temperature.Kelvin(rampRateInDegreesPerMinute);
+            TemperatureRampRatePerMinute = Temperature.Kelvin(rampRateInK);
             SetPointTemperature = temperature;
 
             Thread.Sleep((int)QdSettings.TemperatureRampDelayInMs);

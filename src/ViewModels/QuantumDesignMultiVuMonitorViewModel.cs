@@ -41,6 +41,7 @@ namespace PrisaDex.ViewModels
         private string setPointTemperature;
         private Temperature setPointTemperatureUserEntry;
         private string temperature;
+        private double temperatureRampRateSetPoint;
 
         #endregion
 
@@ -195,7 +196,17 @@ namespace PrisaDex.ViewModels
             ? "--"
             : driver.TemperatureRampRatePerMinute.ConvertTo(TemperatureUnits.Kelvin).ToPreferredString("{0}/min");
 
-        public double TemperatureRampRateSetPoint { get; set; }
+        public double TemperatureRampRateSetPoint
+        {
+            get => temperatureRampRateSetPoint;
+            set
+            {
+                if (SetProperty(ref temperatureRampRateSetPoint, value))
+                {
+                    goToTemperatureCommand.RaiseCanExecuteChanged();
+                }
+            }
+        }
 
         public string TemperatureRampRateToolTip
         {
@@ -299,13 +310,18 @@ namespace PrisaDex.ViewModels
         {
             if (!driver.Connected)
             {
-                // On disconnect, only the backing strings are reset. The early return leaves the
-                // user entries as they were.
+                // On disconnect, the backing strings are reset and the readings, statuses and
+                // ramp rates are raised so they show dashes. The early return leaves the user
+                // entries as they were.
                 SetDisconnectedValues();
                 RaisePropertyChanged("Field");
                 RaisePropertyChanged("Temperature");
                 RaisePropertyChanged("FieldSetPoint");
                 RaisePropertyChanged("SetPointTemperature");
+                RaisePropertyChanged("FieldRampRate");
+                RaisePropertyChanged("TemperatureRampRatePerMinute");
+                RaisePropertyChanged("TemperatureStatus");
+                RaisePropertyChanged("FieldStatus");
                 return;
             }
 
@@ -334,8 +350,8 @@ namespace PrisaDex.ViewModels
                 SetPointTemperatureUserEntry =
                     driver.SetPointTemperature ?? new Temperature(0, TemperatureUnits.Kelvin);
             }
-            // TemperatureRampRateSetPoint is a plain auto-property with no change notification, so
-            // it and the computed properties are raised here by hand.
+            // The entries are raised again along with the computed properties, which have no
+            // change notification of their own.
             RaisePropertyChanged("FieldRampRateUserEntry");
             RaisePropertyChanged("TemperatureRampRateSetPoint");
             RaisePropertyChanged("FieldRampRate");
@@ -549,6 +565,9 @@ namespace PrisaDex.ViewModels
                     RaisePropertyChanged("FieldSetPoint");
                     RaisePropertyChanged("FieldSetPointToolTip");
                     RaisePropertyChanged("FieldRampRate");
+                    RaisePropertyChanged("FieldSetPointUserEntry");
+                    RaisePropertyChanged("FieldRampRateUserEntry");
+                    RaisePropertyChanged("FieldRampRateSetPointToolTip");
                     goToFieldCommand.RaiseCanExecuteChanged();
                 }
             }

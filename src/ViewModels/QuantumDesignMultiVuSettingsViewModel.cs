@@ -216,11 +216,11 @@ namespace PrisaDex.ViewModels
 
             set
             {
-                var currentValue = QdSettings.DefaultTemperatureApproach;
-                // SetProperty works on a local copy; the model is written only when the value
-                // really changed, and the change notice goes out before that write.
-                if (SetProperty(ref currentValue, value, nameof(DefaultTemperatureApproach)))
-                    QdSettings.DefaultTemperatureApproach = currentValue;
+                if (QdSettings.DefaultTemperatureApproach == value)
+                    return;
+
+                QdSettings.DefaultTemperatureApproach = value;
+                RaisePropertyChanged(nameof(DefaultTemperatureApproach));
             }
         }
 
