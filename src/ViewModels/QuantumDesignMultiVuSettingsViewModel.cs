@@ -108,11 +108,7 @@ namespace PrisaDex.ViewModels
             }
         }
 
-        /// <summary>
-        /// Despite its name this property holds the default field approach, not a rate; bindings
-        /// depend on the name as it stands.
-        /// </summary>
-        public QdFieldApproach FieldRampRateInOePerSecond
+        public QdFieldApproach DefaultFieldApproach
         {
             get => QdSettings.DefaultFieldApproach;
 
@@ -122,7 +118,7 @@ namespace PrisaDex.ViewModels
                     return;
 
                 QdSettings.DefaultFieldApproach = value;
-                RaisePropertyChanged(nameof(FieldRampRateInOePerSecond));
+                RaisePropertyChanged(nameof(DefaultFieldApproach));
             }
         }
 
