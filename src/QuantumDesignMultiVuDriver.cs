@@ -522,7 +522,7 @@ namespace PrisaDex
                 fieldSetPoint = setPoint;
                 // The fixed delay comes before the first status check so the wait loop does not
                 // end at once on the stable status left over from before the command.
-                Task.Delay((int)QdSettings.FieldRampDelayInMs, token).Wait(token);
+                Task.Delay(QdSettings.FieldRampDelayInMs, token).Wait(token);
 
                 // The wait ends on either stable state or either failure state, so a failed ramp
                 // returns normally; callers must read FieldStatus to tell success from failure.
@@ -633,7 +633,7 @@ namespace PrisaDex
                 // Assigning the field directly raises no change notification; the next refresh
                 // replaces the value and notifies.
                 fieldRampRate = rampRateField;
-                Task.Delay((int)QdSettings.FieldRampDelayInMs, token).Wait(token);
+                Task.Delay(QdSettings.FieldRampDelayInMs, token).Wait(token);
 
                 while (FieldStatus != QdFieldStatus.StableDriven &&
                        FieldStatus != QdFieldStatus.StablePersistent &&
@@ -938,7 +938,7 @@ namespace PrisaDex
             fieldSetPoint = setPoint;
             // The calling thread blocks for the ramp delay, so a status read right after this
             // returns comes after the settle window.
-            Thread.Sleep((int)QdSettings.FieldRampDelayInMs);
+            Thread.Sleep(QdSettings.FieldRampDelayInMs);
         }
 
         /// <summary>
@@ -1007,7 +1007,7 @@ namespace PrisaDex
             // setpoint is stored in Oe.
             FieldRampRate = rampRateField;
             FieldSetPoint = fieldInOe;
-            Thread.Sleep((int)QdSettings.FieldRampDelayInMs);
+            Thread.Sleep(QdSettings.FieldRampDelayInMs);
         }
 
         /// <summary>
@@ -1060,7 +1060,7 @@ namespace PrisaDex
 
             SetPointTemperature = temperature;
             // The caller blocks for the settings delay, not the 7000 ms used by GoToTemperature.
-            Thread.Sleep((int)QdSettings.TemperatureRampDelayInMs);
+            Thread.Sleep(QdSettings.TemperatureRampDelayInMs);
         }
 
         [Scriptable]
@@ -1114,7 +1114,7 @@ namespace PrisaDex
             TemperatureRampRatePerMinute = Temperature.Kelvin(rampRateInK);
             SetPointTemperature = temperature;
 
-            Thread.Sleep((int)QdSettings.TemperatureRampDelayInMs);
+            Thread.Sleep(QdSettings.TemperatureRampDelayInMs);
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace PrisaDex
             // The stored limit is in tesla and is exposed in oersted. For example, 9 T reads as
             // 90000 Oe. A failed conversion yields 0.
             get => Field.Tesla(ActiveLimitSettings.MaximumFieldSetpointInTesla).ConvertTo(FieldUnits.Oe).Value.GetValueOrDefault();
-            set => ActiveLimitSettings.MaximumFieldSetpointInTesla = Field.Oersted((double)value).ConvertTo(FieldUnits.T).Value.GetValueOrDefault();
+            set => ActiveLimitSettings.MaximumFieldSetpointInTesla = Field.Oersted(value).ConvertTo(FieldUnits.T).Value.GetValueOrDefault();
         }
 
         [DataMember]
