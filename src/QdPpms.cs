@@ -18,7 +18,7 @@ namespace PrisaDex
         private QDInstrumentBase instrument;
 
 
-        #region Diagnostics
+        #region IQdPpms Members
 
         public bool Connect(QuantumDesignMultiVuInterfaceSettings interfaceSettings, ICommunicationLogger communicationLogger)
         {
