@@ -89,8 +89,6 @@ namespace MCSPlatformCommon.Drivers
 
     public abstract class InstrumentDriverBase : BindableBase
     {
-        private readonly List<Action> disconnectCallbacks = new List<Action>();
-
         /// <summary>The communicator carries the driver's traffic where the platform does.</summary>
         protected InstrumentDriverBase(ICommunicator communicator)
         {
@@ -136,18 +134,14 @@ namespace MCSPlatformCommon.Drivers
 
         public abstract InstrumentFinishOperation GetFinishOperation();
 
-        /// <summary>Registers work to run while the driver is still connected, before it disconnects.</summary>
-        public void AddDisconnectCallback(Action callback) => disconnectCallbacks.Add(callback);
-
         protected virtual void InitializeCommunicationLogger(InterfaceSettings settings) =>
             CommunicationLogger = new CommunicationLogger(settings.CommunicationLoggerName);
 
         protected virtual void OnConnectedComplete() => RaisePropertyChanged(nameof(LastIdQueryResponse));
 
+        /// <summary>Runs the work a host registers for before a driver disconnects; this host registers none.</summary>
         protected virtual void ExecuteDisconnectCallbacks()
         {
-            foreach (var callback in disconnectCallbacks.ToList())
-                callback();
         }
 
         protected void ThrowIfNotConnected()
